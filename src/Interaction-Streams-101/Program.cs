@@ -15,6 +15,8 @@ namespace Interaction_Streams_101
 
         private static LocationInfo _locationInfo;
 
+        private static readonly TaskCompletionSource<bool> Stopped = new TaskCompletionSource<bool>();
+
         // We create a global HttpListener ( a simple HTTP protocol listener ) 
         // https://msdn.microsoft.com/en-us/library/system.net.httplistener%28v=vs.112%29.aspx
         private static HttpListener Listener = null;
@@ -44,6 +46,7 @@ namespace Interaction_Streams_101
                 Listener.BeginGetContext(GetContextCallback, null);
                 Console.WriteLine("Listening. Press Enter to stop.");
                 Console.ReadLine();
+                Stopped.SetResult(true);
                 // Stop the listener.
                 Listener.Stop();
             }
@@ -91,8 +94,8 @@ namespace Interaction_Streams_101
 
                 });
 
-                // Wait for any input to then exit the program
-                Console.ReadKey();
+                // Wait for the program to stop
+                await Stopped.Task;
                 // Make sure you disconnect.
                 host.DisableConnection();
                 return;

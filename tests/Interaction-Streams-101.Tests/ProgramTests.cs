@@ -7,7 +7,6 @@ using Xunit;
 
 namespace Interaction_Streams_101.Tests
 {
-    // Each test starts the built program as its own process and asks it over HTTP.
     public class ProgramTests : IDisposable
     {
         private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
@@ -40,8 +39,8 @@ namespace Interaction_Streams_101.Tests
 
         public void Dispose()
         {
-            _program.Kill(true);
-            _program.WaitForExit();
+            _program?.Kill(true);
+            _program?.WaitForExit();
         }
 
         [Fact]
@@ -69,6 +68,18 @@ namespace Interaction_Streams_101.Tests
             Assert.StartsWith("StartGazeListener\nListening. Press Enter to stop.\n", output);
             Assert.Matches(@"\n\w{3}, \d\d \w{3} \d{4} \d\d:\d\d:\d\d GMT: /\n", output);
             Assert.ThrowsAny<Exception>(() => Client.GetStringAsync("http://localhost:3070/").Result);
+        }
+
+        [Fact]
+        public void StoppingDisconnectsTheTracker()
+        {
+            var gazeFile = Path.GetTempFileName();
+            File.WriteAllText(gazeFile, "1920 1080\n100 200 2000\n");
+            Environment.SetEnvironmentVariable("TOBII_GAZE_FILE", gazeFile);
+            Console.SetIn(new StringReader("\n"));
+            Program.Main(null);
+            Thread.Sleep(3000);
+            Assert.Equal("null", Program.GetLocation());
         }
     }
 }
