@@ -59,9 +59,7 @@ namespace Interaction_Streams_101
             var context = Listener.EndGetContext(ar);
             Listener.BeginGetContext(GetContextCallback, null);
 
-            var utcNow = DateTime.UtcNow;
-            const string format = "R";
-            Console.WriteLine("{0}: {1}", utcNow.ToString(format), context.Request.RawUrl);
+            Console.WriteLine("{0}: {1}", DateTime.UtcNow.ToString("R"), context.Request.RawUrl);
             var data = Encoding.UTF8.GetBytes(GetLocation());
             var res = context.Response;
             res.ContentType = "text/html";
