@@ -96,7 +96,6 @@ namespace Interaction_Streams_101
                 await Stopped.Task;
                 // Make sure you disconnect.
                 host.DisableConnection();
-                return;
             });
         }
 
